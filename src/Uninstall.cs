@@ -51,10 +51,10 @@ namespace Calralin.Uninstall
             #region DeleteDir
             DeleteDir.Add(@"C:\Documents and Settings\All Users\「开始」菜单\程序\Calralin");
             DeleteDir.Add(@"C:\Documents and Settings\All Users\「Start」Menu\Program\Calralin");
-            DeleteDir.Add(@"C:\ProgramData\Microsoft\Windows\Start Menu\Programs Menu\Calralin");
+            DeleteDir.Add(@"C:\ProgramData\Microsoft\Windows\Start Menu\Programs\Calralin");
             DeleteDir.Add(@"C:\Documents and Settings\All Users\Start Menu\Programs\Calralin");
-            DeleteDir.Add(@"C:\ProgramData\Microsoft\Windows\Start Menu\Programs Menu\Calralin");
-            DeleteDir.Add(@"C:\ProgramData\Microsoft\Windows\Start Menu\Programs Menu\Calralin");
+            DeleteDir.Add(@"C:\ProgramData\Microsoft\Windows\Start Menu\Programs\Calralin");
+            DeleteDir.Add(@"C:\ProgramData\Microsoft\Windows\Start Menu\Programs\Calralin");
             DeleteDir.Add(basePath + "Config");
             DeleteDir.Add(basePath + "database");
             DeleteDir.Add(basePath + "log");
@@ -80,10 +80,10 @@ namespace Calralin.Uninstall
             // On No the process ends at once, before the borderless form is shown.
             if (dr == DialogResult.Yes) //选择“确认”
             {
-                // msiexec /x removes the product by its code and /q hides its UI; these removals
-                // start without waiting, so they run alongside the steps below.
-                Process.Start("msiexec", " /x {9185D1EA-EA88-4FC7-B568-28AD43D99E3C} /q");
-                Process.Start("msiexec", " /x {412D1E8F-B059-4BC7-A577-1A70D04FB50E} /q");
+                // msiexec /x removes the product by its code and /q hides its UI; Windows Installer
+                // runs one removal at a time, so each is waited for before the next starts.
+                Process.Start("msiexec", " /x {9185D1EA-EA88-4FC7-B568-28AD43D99E3C} /q").WaitForExit();
+                Process.Start("msiexec", " /x {412D1E8F-B059-4BC7-A577-1A70D04FB50E} /q").WaitForExit();
                 // Running executables keep their files locked, so the processes are ended before
                 // the file deletions below.
                 TaskKillCalralin();
@@ -203,6 +203,7 @@ namespace Calralin.Uninstall
                 if (proc.Length > 0)
                 {
                     proc[0].Kill();
+                    proc[0].WaitForExit();
                 }
             }
             catch
@@ -214,6 +215,7 @@ namespace Calralin.Uninstall
                 if (proc.Length > 0)
                 {
                     proc[0].Kill();
+                    proc[0].WaitForExit();
                 }
             }
             catch

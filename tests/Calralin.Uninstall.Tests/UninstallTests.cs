@@ -95,6 +95,7 @@ namespace Calralin.Uninstall.Tests
             string needFiles = Uninstall.GetDriverNeedFilesGuid();
             Assert.Equal(SupportPackages.Where(code => code != needFiles).Select(code => code.ToLower()).OrderBy(name => name),
                 Names(uninstallKey));
+            // The msiexec stand-in records a removal started while another runs as refused.
             string[] asked =
             {
                 "msiexec /x " + Product + " /q",
