@@ -173,14 +173,13 @@ namespace Calralin.Uninstall
             p.StartInfo.RedirectStandardError = true; //重定向标准错误输出
             p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             p.StartInfo.CreateNoWindow = true; //不显示程序窗口
-            string command = cmdLine;
             // A failure to start cmd.exe is ignored.
             try
             {
                 p.Start();
                 // The command is typed into the hidden cmd.exe through standard input rather than
                 // passed as an argument.
-                p.StandardInput.WriteLine(command);
+                p.StandardInput.WriteLine(cmdLine);
                 Console.Read();
 
                 p.Close();
