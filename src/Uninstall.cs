@@ -122,22 +122,22 @@ namespace Calralin.Uninstall
                         #region 杀死正在运行的工具进程，并删除该目录下bin
                         // The current directory, not basePath, decides which folder the script
                         // removes.
-                        string CuDir = System.IO.Directory.GetCurrentDirectory();
+                        string currentDir = System.IO.Directory.GetCurrentDirectory();
                         StringBuilder sb = new StringBuilder();
                         sb.AppendLine("taskkill /f /im  Calralin.Uninstall.exe");
                         sb.AppendLine("del  /s /q  Calralin.Uninstall.exe");
                         // The working folder is removed only when its path contains "calralin", so
                         // running the uninstaller from an unrelated folder never deletes that
                         // folder.
-                        if (CuDir.ToLower().Trim().Contains("calralin"))
+                        if (currentDir.ToLower().Trim().Contains("calralin"))
                         {
-                            sb.AppendLine("rd   /s /q \"" + CuDir + "\"");
+                            sb.AppendLine("rd   /s /q \"" + currentDir + "\"");
                         }
                         // The parent folder is removed too only when the path also contains
                         // "zentelin"; both checks compare lowercased, trimmed text.
-                        if (CuDir.ToLower().Trim().Contains("calralin") && CuDir.ToLower().Trim().Contains("zentelin"))
+                        if (currentDir.ToLower().Trim().Contains("calralin") && currentDir.ToLower().Trim().Contains("zentelin"))
                         {
-                            sb.AppendLine("rd  /s /q \"" + Directory.GetParent(CuDir).FullName + "\"");
+                            sb.AppendLine("rd  /s /q \"" + Directory.GetParent(currentDir).FullName + "\"");
                         }
                        
                         // %0 is the batch file's own path, so the script deletes itself as its
@@ -224,7 +224,7 @@ namespace Calralin.Uninstall
 
 
         /// <summary>
-        /// 卸载Reigistry
+        /// 卸载Registry
         /// </summary>
         public static void RemoveRegistry()
         {
@@ -234,33 +234,33 @@ namespace Calralin.Uninstall
 
             //卸载NET Framework Need Files 32Bit|64Bit
             Process.Start("msiexec", " /x " + NeedFilesGuid + " /q");
-            string linkstr;
+            string uninstallKeyPath;
             // On a 64-bit system the uninstall entries are taken from the 32-bit registry view
             // under Wow6432Node.
             if (ISX64())
             {
-                linkstr = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\";
+                uninstallKeyPath = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall\";
             }
             else
             {
-                linkstr = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+                uninstallKeyPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
             }
             RegistryKey currentMachine = Registry.LocalMachine;
-            RegistryKey regKey = currentMachine.OpenSubKey(linkstr, true);
+            RegistryKey regKey = currentMachine.OpenSubKey(uninstallKeyPath, true);
             // Each key is deleted only after OpenSubKey finds it, since DeleteSubKey with true
             // throws on a missing key.
-            RegistryKey keyL = regKey.OpenSubKey(LiteUpgradeGuid);
-            if (keyL != null)
+            RegistryKey subKey = regKey.OpenSubKey(LiteUpgradeGuid);
+            if (subKey != null)
             {
                 regKey.DeleteSubKey(LiteUpgradeGuid, true);
             }
-            keyL = regKey.OpenSubKey(CalralinGuid);
-            if (keyL != null)
+            subKey = regKey.OpenSubKey(CalralinGuid);
+            if (subKey != null)
             {
                 regKey.DeleteSubKey(CalralinGuid, true);
             }
-            keyL = regKey.OpenSubKey(NeedFilesGuid);
-            if (keyL != null)
+            subKey = regKey.OpenSubKey(NeedFilesGuid);
+            if (subKey != null)
             {
                 regKey.DeleteSubKey(NeedFilesGuid, true);
             }
